@@ -1,0 +1,40 @@
+using Microsoft.Win32;
+using System;
+using System.Security.AccessControl;
+
+namespace WPClatencySetter
+{
+    class LatencySetter
+    {
+        private enum ExitCode : int
+        {
+            Success = 0,
+            NotAuthorized = 1,
+            NoKey = 2,
+            UnknownError = 10
+        }
+        static int Main(string[] args)
+        {
+            try
+            {
+                // make this admin user
+                Console.WriteLine(args[0]);
+                string adminName = Environment.UserDomainName + "\\" + Environment.UserName;
+                RegistrySecurity acl = new RegistrySecurity();
+                RegistryKey key = Registry.LocalMachine;
+                acl.AddAccessRule(new RegistryAccessRule(adminName, RegistryRights.FullControl,
+                    InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
+                RegistryKey edit = key.OpenSubKey(args[0],
+                    RegistryKeyPermissionCheck.ReadWriteSubTree);
+                edit.SetAccessControl(acl);
+                edit.SetValue("LatencyTimer", 1);
+                edit.Close();
+                return 0;
+            }
+            catch (Exception)
+            {
+                return 10;
+            }
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using System.Security.AccessControl;
+using System.Windows.Media.Imaging;
+
+namespace WPC40
+{
+    /// <summary>
+    /// Logica di interazione per WindowPassword.xaml
+    /// </summary>
+    public partial class WindowPassword : Window
+    {
+        private enum ExitCode : int
+        {
+            Success = 0,
+            NotAuthorized = 1,
+            NoKey = 2,
+            UnknownError = 10
+        }
+
+        private bool check = false;
+        private static bool AllowRemember = false;
+        public String password;
+
+        public WindowPassword()
+        {
+            InitializeComponent();
+            System.Uri iconUri = new System.Uri(MainWindow.AppWindow.Iconpath);
+            this.Icon = BitmapFrame.Create(iconUri);
+            tbPassword.Focus();
+
+            if (AllowRemember)
+                ckbCh1.Visibility = Visibility.Visible;
+            else
+                ckbCh1.Visibility = Visibility.Hidden;
+        }
+
+        public static String EnsureExecute()
+        {
+            AllowRemember = MainWindow.AppWindow.GetBoolean();
+            WindowPassword winpass = new WindowPassword();
+            winpass.Owner = MainWindow.AppWindow;
+            winpass.ShowDialog();
+            AllowRemember = false;
+            return (winpass.password);
+
+
+        }
+
+        private void BtOK_Click(object sender, RoutedEventArgs e)
+        {
+            password = tbPassword.Password;
+
+            if (check)
+            {
+                //riscrivere la chiave per la password
+
+                string hash = MainWindow.AppWindow.GetLab();
+                string software = MainWindow.AppWindow.GetSoftware();
+                string manufacturer = MainWindow.AppWindow.GetManufacturer();
+                string path = "SOFTWARE\\" + manufacturer + "\\" + software;
+
+                RegistryKey root = null;
+
+                string usertemp = Environment.UserDomainName + "\\" + Environment.UserName;
+                RegistrySecurity rs = new RegistrySecurity();
+
+                root = Registry.CurrentUser;
+                RegistryAccessRule accRule = new RegistryAccessRule(usertemp,
+                    RegistryRights.FullControl,
+                    InheritanceFlags.None,
+                    PropagationFlags.None,
+                    AccessControlType.Allow);
+                rs.AddAccessRule(accRule);
+                RegistryKey key1 = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
+
+                key1.SetAccessControl(rs);
+                key1.SetValue("lab", hash);
+                key1.Close();
+            }
+            Close();
+        }
+
+        private void CkbCh_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                //Controlla se la password in memoria corrisponde alla password inserita nella casella di testo
+
+                CheckBox ckb = (CheckBox)sender;
+                string old_password = MainWindow.AppWindow.GetLab();
+                string new_password = MainWindow.AppWindow.hash(tbPassword.Password);
+
+                if (old_password != new_password)
+                {
+                    MessageBox.Show(Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("PassWordRememberFailed", "Content"), "Information", MessageBoxButton.OK, MessageBoxImage.Information);
+                    ckb.IsChecked = false;
+                    check = false;
+                    return;
+                }
+                check = true;
+
+            }
+            catch (Exception ex)
+            {
+                string message = ex.Message;
+
+            }
+        }
+
+        private void BtCancel_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
