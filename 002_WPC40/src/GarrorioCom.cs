@@ -244,8 +244,8 @@ namespace WPC40
                                 int x, y;
                                 if (i >= from)
                                 {
-                                    x = iitem.Points[k].Xpoint;
-                                    y = iitem.Points[k].Ypoint;
+                                    x = iitem.Points[k - 10 - from].Xpoint;
+                                    y = iitem.Points[k - 10 - from].Ypoint;
                                 }
                                 else
                                 {
@@ -712,7 +712,7 @@ namespace WPC40
                                 _flgTimeoutAutoB = false;
                                 autobaudtimer.Stop();
 
-                                LiPorts item = new LiPorts { Port = string.Format("{0,-5}", port), ID = _returnbuf.Replace("\n", "") };
+                                Ports item = new Ports { Port = string.Format("{0,-5}", port), ID = _returnbuf.Replace("\n", "") };
                                 item.ID = item.ID.Replace("\r", "");
                                 item.ID = item.ID.Replace("ID ", "");
                                 item.ID = item.ID.Replace(">", "");
@@ -724,7 +724,7 @@ namespace WPC40
                             }
                             else
                             {
-                                LiPorts item = new LiPorts { Port = string.Format("{0,-5}", port) };
+                                Ports item = new Ports { Port = string.Format("{0,-5}", port) };
                                 ListePorts.Add(item);
                             }
                             return _baud;
@@ -744,7 +744,7 @@ namespace WPC40
                                 _flgTimeoutAutoB = false;
                                 autobaudtimer.Stop();
 
-                                LiPorts item = new LiPorts { Port = string.Format("{0,-5}", port), ID = _inbuf.Replace("\n", "") };
+                                Ports item = new Ports { Port = string.Format("{0,-5}", port), ID = _inbuf.Replace("\n", "") };
                                 item.ID = item.ID.Replace("\r", "");
                                 item.ID = item.ID.Replace("ID ", "");
                                 item.ID = item.ID.Replace(">", "");
@@ -756,7 +756,7 @@ namespace WPC40
                             }
                             else
                             {
-                                LiPorts item = new LiPorts { Port = string.Format("{0,-5}", port) };
+                                Ports item = new Ports { Port = string.Format("{0,-5}", port) };
                                 ListePorts.Add(item);
                             }
 
@@ -815,7 +815,7 @@ namespace WPC40
                     }
                     if (i == 5)
                     {
-                        LiPorts item = new LiPorts { Port = port };
+                        Ports item = new Ports { Port = port };
                         if (autoID)
                         {
                             item.ID = "No ID";

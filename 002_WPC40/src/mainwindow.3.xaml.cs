@@ -155,7 +155,7 @@ namespace WPC40
       _HeightOfStatusBeforeOffline = mainGrid.RowDefinitions[2].Height;
       beforOnlineParaGuiStates = _StateofUI;
 
-      if (_PasswordEntered)
+      if (labT)
       {
         _ActualAcode = 2147483647; //Password
       }
