@@ -832,7 +832,6 @@ namespace WPC40
         public void DisplayOD()
         {
             sbiModule.Content = Regex.Replace(ModuleId, @"\r\n?|\n", " ");
-            listViewPara.ItemsSource = listeCommandsAnz;
         }
 
         /// <summary>
