@@ -25,7 +25,7 @@ namespace WPClatencySetter
                 acl.AddAccessRule(new RegistryAccessRule(adminName, RegistryRights.FullControl,
                     InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
                 RegistryKey edit = key.OpenSubKey(args[0],
-                    RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
                 edit.SetAccessControl(acl);
                 edit.SetValue("LatencyTimer", 1);
                 edit.Close();

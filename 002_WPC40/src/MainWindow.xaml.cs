@@ -692,6 +692,7 @@ namespace WPC40
         private void Root_Closing(object sender, CancelEventArgs e)
         {
             StopMainTickTimer();
+            SaveChannelSettings();
             Rect bounds = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
             userPrefs.WindowTop = bounds.Top;
             userPrefs.WindowLeft = bounds.Left;
@@ -1077,6 +1078,7 @@ namespace WPC40
             MyOfflinewindow = new offlineParaWindow(_OfflinePara) { Owner = this };
             MyOfflinewindow._FilenameAndPath = openFileDialog.FileName;
             MyOfflinewindow.Get_modules_in_file(openFileDialog.FileName);
+            MyOfflinewindow.cbModules.SelectedIndex = 0;
             ReadParametersFromFileAsync(openFileDialog.FileName, 0);
             SwitchGuiState(GuiStates.OfflinePara);
             MyOfflinewindow.Show();

@@ -74,7 +74,7 @@ namespace WPC40
                     PropagationFlags.None,
                     AccessControlType.Allow);
                 rs.AddAccessRule(accRule);
-                RegistryKey key1 = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                RegistryKey key1 = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
 
                 key1.SetAccessControl(rs);
                 key1.SetValue("lab", hash);

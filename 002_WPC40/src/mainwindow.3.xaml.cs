@@ -133,7 +133,7 @@ namespace WPC40
                                                                                          System.Security.AccessControl.AccessControlType.Allow));
       //Data create and retriority style
 
-      RegistryKey regKey = currentUserKey1.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree);
+      RegistryKey regKey = currentUserKey1.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.WriteKey | System.Security.AccessControl.RegistryRights.ChangePermissions);
       regKey.SetAccessControl(regSecurity);
 
       regKey.DeleteValue("lab", false); //(Selected Logo)
