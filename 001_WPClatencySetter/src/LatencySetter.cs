@@ -20,16 +20,22 @@ namespace WPClatencySetter
                 // make this admin user
                 Console.WriteLine(args[0]);
                 string adminName = Environment.UserDomainName + "\\" + Environment.UserName;
-                RegistrySecurity acl = new RegistrySecurity();
                 RegistryKey key = Registry.LocalMachine;
-                acl.AddAccessRule(new RegistryAccessRule(adminName, RegistryRights.FullControl,
-                    InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
                 RegistryKey edit = key.OpenSubKey(args[0],
                     RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
+                if (edit == null)
+                    return (int)ExitCode.NoKey;
+                RegistrySecurity acl = edit.GetAccessControl();
+                acl.AddAccessRule(new RegistryAccessRule(adminName, RegistryRights.FullControl,
+                    InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
                 edit.SetAccessControl(acl);
                 edit.SetValue("LatencyTimer", 1);
                 edit.Close();
                 return 0;
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
+            {
+                return (int)ExitCode.NotAuthorized;
             }
             catch (Exception)
             {

@@ -24,11 +24,11 @@ public class LatencySetterTests
     public void NoArgument_ExitsUnknownError() => Assert.Equal(10, Run().Code);
 
     [Fact]
-    public void MissingKey_EchoesKeyAndExitsUnknownError()
+    public void MissingKey_EchoesKeyAndExitsNoKey()
     {
         const string key = @"SYSTEM\CurrentControlSet\Enum\FTDIBUS\VID_0403+PID_6001+NOSUCHDEV\0000\Device Parameters";
         var (code, output) = Run(key);
         Assert.Contains(key, output);
-        Assert.Equal(10, code);
+        Assert.Equal(2, code);
     }
 }
