@@ -131,7 +131,7 @@ namespace WPC40
                             else if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1)
                             {
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(",", ".");
-                                else actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");
+                                else actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");
                                 if (actCommandInlisteCommandsAnz.TextPara == "0")
                                 {
                                     if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") actCommandInlisteCommandsAnz.TextPara = "0.0";
@@ -142,7 +142,7 @@ namespace WPC40
                                 else actCommandInlisteCommandsAnz.NumPara = Convert.ToDouble(item.Replace(".", ","));
 
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(",", ".");
-                                else this.tbValue.Text = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");
+                                else this.tbValue.Text = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");
                                 if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1 && this.tbValue.Text == "0")
                                 {
                                     if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = "0.0";
@@ -309,6 +309,7 @@ namespace WPC40
             catch (Exception e)
             {
                 if (!e.Message.Contains("Eingabezeichenfolge")) MessageBox.Show(e.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                EnableMainTickTimer(true);
             }
 
         }
@@ -345,7 +346,7 @@ namespace WPC40
                 if (ParaWriteable == (byte)PWclass.Number)
                 {
                     // check value in Range
-                    if (actCommandInlisteCommandsAnz.Min > int.Parse(newvalue))
+                    if (actCommandInlisteCommandsAnz.Min > double.Parse(newvalue.Replace(",", "."), CultureInfo.InvariantCulture))
                     {
                         _Message = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
                         _Title = LanguageDictionary.Current.Translate<string>("MsgMsgValueSmall", "Title");
@@ -353,7 +354,7 @@ namespace WPC40
                         this.tbValue.Text = actCommandInlisteCommandsAnz.TextPara.Trim();
 
                     }
-                    else if (actCommandInlisteCommandsAnz.Max < int.Parse(newvalue))
+                    else if (actCommandInlisteCommandsAnz.Max < double.Parse(newvalue.Replace(",", "."), CultureInfo.InvariantCulture))
                     {
                         _Message = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
                         _Title = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");

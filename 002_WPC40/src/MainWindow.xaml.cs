@@ -416,7 +416,7 @@ namespace WPC40
                                 if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                     myCommand.TextPara = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(",", ".") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(",", "."); //for lists
                                 else
-                                    myCommand.TextPara = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(",", ".") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace("." ,"," ); //for lists
+                                    myCommand.TextPara = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(".", ",") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace("." ,"," ); //for lists
 
                                 if (myCommand.TextPara == "0")
                                 {
@@ -434,7 +434,7 @@ namespace WPC40
                                 if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                     tbValue.Text = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(",", ".") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(",", "."); //for lists
                                 else
-                                    tbValue.Text = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(",", ".") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(".",","); //for lists
+                                    tbValue.Text = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(".", ",") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(".",","); //for lists
 
                                 if (myCommand.VType == 25 && myCommand.Type != 1 && tbValue.Text == "0")
                                 {

@@ -243,12 +243,12 @@ namespace WPC40
             ScaleAxisY(series3, (int)cbMin3.SelectedValue, (int)cbMax3.SelectedValue);
             ScaleAxisY(series4, (int)cbMin4.SelectedValue, (int)cbMax4.SelectedValue);
             }
-          isReaded = false;
-          stopWatch = new Stopwatch();
           }
         catch(Exception)
           {
           }
+        isReaded = false;
+        stopWatch = new Stopwatch();
         }
 
 
@@ -321,7 +321,7 @@ namespace WPC40
               {
               lines = File.ReadAllLines(file);
 
-              if(lines[0].StartsWith("Pins"))
+              if(lines.Length > 5 && lines[0].StartsWith("Pins"))
                 {
                 string fl = lines[0];
                 foreach(LiRCio i in MainWindow.cGarrorioCom.ListeRCio)
@@ -430,19 +430,19 @@ namespace WPC40
             else
               {
 
-              if(cbSourceCh1.Items[0] != null)    // first value on first axis
+              if(cbSourceCh1.Items.Count > 0)    // first value on first axis
                 {
                 cbSourceCh1.SelectedIndex = 0;
                 }
-              if(cbSourceCh2.Items[1] != null)
+              if(cbSourceCh2.Items.Count > 1)
                 {
                 cbSourceCh2.SelectedIndex = 1;
                 }
-              if(cbSourceCh3.Items[2] != null)
+              if(cbSourceCh3.Items.Count > 2)
                 {
                 cbSourceCh3.SelectedIndex = 2;
                 }
-              if(cbSourceCh4.Items[3] != null)
+              if(cbSourceCh4.Items.Count > 3)
                 {
                 cbSourceCh4.SelectedIndex = 3;
                 }
@@ -820,12 +820,14 @@ namespace WPC40
                   {
                   x_value[1] = 1;
                   chart.EndUpdate();
+                  scope_update = 0;
                   }
                 }
               else if(scope_update == 1)
                 {
                 chart.EndUpdate();
                 scope_update = 0;
+                x_value[1] = 1;
                 }
               MainWindow.isRunning = 0;
               });
@@ -1217,7 +1219,7 @@ namespace WPC40
             SetFooterChart();
           using(Stream stream = png.OpenFile())
             {
-            string format = png.SafeFileName.Split('.')[1];
+            string format = png.SafeFileName.Split('.').Last();
             ImageFormat converted = (ImageFormat)Enum.Parse(typeof(ImageFormat), format, true);
             chart.SaveImage(stream, converted);
             }
@@ -1382,8 +1384,9 @@ namespace WPC40
               }
             }
           }
-        catch(Exception)
+        catch(Exception ex)
           {
+          MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
           }
         }
 
@@ -1605,6 +1608,7 @@ namespace WPC40
 
           catch(Exception)
             {
+            isReaded = false;
             string message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("ScopeMsgExcelReadError", "Message");
             string title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("ScopeMsgExcelReadError", "Title");
             MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -1674,7 +1678,7 @@ namespace WPC40
                 {
                 MinValue += units;
                 }
-              while(MinValue > ChosenMin);
+              while(MinValue + units <= ChosenMin);
             else
               MinValue = ChosenMin;
             }
@@ -1697,7 +1701,7 @@ namespace WPC40
                 MinValue = 0;
                 do
                   MinValue += units;
-                while(MinValue > ChosenMin);
+                while(MinValue + units <= ChosenMin);
                 }
               else
                 units += defprec;

@@ -35,7 +35,7 @@ namespace WPC40
                 lbHelp.Text = _command.Help;
                 tbValue.Text = _command.TextPara.ToString();
                 if (_command.NumPara.ToString() != _command.TextPara.ToString() && tbValue.Text == "0")
-                    tbValue.Text = _command.TextPara.ToString();
+                    tbValue.Text = _command.NumPara.ToString();
 
                 if (_command.VType == 25 && (_command.Type != 1))
                 {
@@ -69,7 +69,7 @@ namespace WPC40
                 cbValue.ItemsSource = _command.Options;
                 cbValue.SelectedValue = _command.TextPara.Trim();
                 cbValue.Focus();
-                this.originalValue = cbValue.SelectedValue.ToString();
+                this.originalValue = Convert.ToString(cbValue.SelectedValue);
             }
 
         }
@@ -187,8 +187,8 @@ namespace WPC40
                     else
                     {
                         this._command.NumPara = numValue;
-                        this._command.TextPara = tbValue.Text;
-                        if (tbValue.Text == this.originalValue)
+                        this._command.TextPara = tbValue.Text.Replace(".", ",");
+                        if (this._command.TextPara == this.originalValue)
                         {
                             this.DialogResult = false;
                         }

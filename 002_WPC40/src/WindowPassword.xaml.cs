@@ -65,16 +65,16 @@ namespace WPC40
                 RegistryKey root = null;
 
                 string usertemp = Environment.UserDomainName + "\\" + Environment.UserName;
-                RegistrySecurity rs = new RegistrySecurity();
 
                 root = Registry.CurrentUser;
+                RegistryKey key1 = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
+                RegistrySecurity rs = key1.GetAccessControl();
                 RegistryAccessRule accRule = new RegistryAccessRule(usertemp,
                     RegistryRights.FullControl,
                     InheritanceFlags.None,
                     PropagationFlags.None,
                     AccessControlType.Allow);
                 rs.AddAccessRule(accRule);
-                RegistryKey key1 = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
 
                 key1.SetAccessControl(rs);
                 key1.SetValue("lab", hash);
@@ -100,7 +100,7 @@ namespace WPC40
                     check = false;
                     return;
                 }
-                check = true;
+                check = ckb.IsChecked == true;
 
             }
             catch (Exception ex)

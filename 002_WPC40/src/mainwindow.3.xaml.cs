@@ -62,7 +62,6 @@ namespace WPC40
         if (cGarrorioCom.ListeRCio.Count() == 0) return;
         if (Myscope == null) return;
 
-        if (File.Exists(datei)) File.Delete(datei);
         foreach (LiRCio Rcio in cGarrorioCom.ListeRCio)
         {
           head += Rcio.Name + ";";
@@ -80,6 +79,7 @@ namespace WPC40
         {
           lines.Add(chs.Cat + ";" + chs.Ch1 + ";" + chs.Ch2 + ";" + chs.Ch3 + ";" + chs.Ch4 + ";");
         }
+        if (File.Exists(datei)) File.Delete(datei);
         File.WriteAllLines(datei, lines.ToArray(), Encoding.Default);
       }
       catch (Exception ex) { }
@@ -123,9 +123,10 @@ namespace WPC40
 
       //Allow user to open regsitry with full permissions
       string user = Environment.UserDomainName + "\\" + Environment.UserName;
-      System.Security.AccessControl.RegistrySecurity regSecurity = new System.Security.AccessControl.RegistrySecurity();
 
       RegistryKey currentUserKey1 = Registry.CurrentUser;
+      RegistryKey regKey = currentUserKey1.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.WriteKey | System.Security.AccessControl.RegistryRights.ChangePermissions);
+      System.Security.AccessControl.RegistrySecurity regSecurity = regKey.GetAccessControl();
       regSecurity.AddAccessRule(new System.Security.AccessControl.RegistryAccessRule(user,
                                                                                          System.Security.AccessControl.RegistryRights.FullControl,
                                                                                          System.Security.AccessControl.InheritanceFlags.None,
@@ -133,7 +134,6 @@ namespace WPC40
                                                                                          System.Security.AccessControl.AccessControlType.Allow));
       //Data create and retriority style
 
-      RegistryKey regKey = currentUserKey1.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.WriteKey | System.Security.AccessControl.RegistryRights.ChangePermissions);
       regKey.SetAccessControl(regSecurity);
 
       regKey.DeleteValue("lab", false); //(Selected Logo)

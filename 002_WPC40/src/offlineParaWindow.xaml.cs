@@ -39,8 +39,8 @@ namespace WPC40
             _notes.Clear();
             foreach (XmlNode modul in xmlDoc.DocumentElement.ChildNodes)
             {
-                cbModules.Items.Add(modul.Attributes["ID"]?.Value);
-                _notes.Add(modul.Attributes["Note"]?.Value);
+                cbModules.Items.Add(modul.Attributes?["ID"]?.Value);
+                _notes.Add(modul.Attributes?["Note"]?.Value);
             }
         }
 
