@@ -109,23 +109,14 @@ namespace WPC40
     #region Log off function
     private void Logoff_Click(object sender, RoutedEventArgs e)
     {
-      string language = GetLab();
       // Logoff user
 
-      string manufacture = _ProductName;
-
-      string product = _Manu;
-
-      string key = @"SOFTWARE\" + product + @"\" + manufacture;
-
-      Microsoft.Win32.RegistryKey regKey1 = null;
-      regKey1 = Registry.CurrentUser;
+      string key = @"SOFTWARE\" + _Manu + @"\" + _ProductName;
 
       //Allow user to open regsitry with full permissions
       string user = Environment.UserDomainName + "\\" + Environment.UserName;
 
-      RegistryKey currentUserKey1 = Registry.CurrentUser;
-      RegistryKey regKey = currentUserKey1.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.WriteKey | System.Security.AccessControl.RegistryRights.ChangePermissions);
+      RegistryKey regKey = Registry.CurrentUser.OpenSubKey(key, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.WriteKey | System.Security.AccessControl.RegistryRights.ChangePermissions);
       System.Security.AccessControl.RegistrySecurity regSecurity = regKey.GetAccessControl();
       regSecurity.AddAccessRule(new System.Security.AccessControl.RegistryAccessRule(user,
                                                                                          System.Security.AccessControl.RegistryRights.FullControl,
@@ -136,7 +127,7 @@ namespace WPC40
 
       regKey.SetAccessControl(regSecurity);
 
-      regKey.DeleteValue("lab", false); //(Selected Logo)
+      regKey.DeleteValue("lab", false); //(remembered password)
       regKey.Close();
       //Saving last channels settings 27.08.2020
       SaveChannelSettings();
@@ -155,7 +146,7 @@ namespace WPC40
       _HeightOfStatusBeforeOffline = mainGrid.RowDefinitions[2].Height;
       beforOnlineParaGuiStates = _StateofUI;
 
-      if (labT)
+      if (_PasswordEntered)
       {
         _ActualAcode = 2147483647; //Password
       }

@@ -464,7 +464,7 @@ namespace WPC40
         {
             _OfflinePara = false;
             string password = string.Empty;
-            if (p3 && !labT)
+            if (_PasswordConfigured && !_PasswordEntered)
             {
                 AllowRemember = true;
                 password = WindowPassword.EnsureExecute();
@@ -473,13 +473,13 @@ namespace WPC40
                 {
                     password = hash(password);
 
-                    if (password != lab)
+                    if (password != _PasswordHash)
                     {
                         MessageBox.Show(LanguageDictionary.Current.Translate<string>("PassWordFailed", "Content"), "Information", MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
                     AllowRemember = false;
-                    labT = true;
+                    _PasswordEntered = true;
                 }
                 else return;
             }

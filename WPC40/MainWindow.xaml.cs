@@ -101,7 +101,7 @@ namespace WPC40
                 {
                     string strPass = string.Empty;
 
-                    if (p3 && !labT)
+                    if (_PasswordConfigured && !_PasswordEntered)
                     {
                         AllowRemember = true;
                         strPass = WindowPassword.EnsureExecute();
@@ -109,13 +109,13 @@ namespace WPC40
                         if (strPass != null && strPass != string.Empty)
                         {
                             strPass = hash(strPass);
-                            if (strPass != lab)
+                            if (strPass != _PasswordHash)
                             {
                                 MessageBox.Show(Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("PassWordFailed", "Content"), "Information", MessageBoxButton.OK, MessageBoxImage.Information);
                                 return;
                             }
                             AllowRemember = false;
-                            labT = true;
+                            _PasswordEntered = true;
                         }
                         else return;
                     }
@@ -657,9 +657,9 @@ namespace WPC40
         private readonly Properties.Settings userPrefs = Properties.Settings.Default;
 
         // Parameter password: its hash comes from the configuration, empty when none is configured
-        private readonly string lab = Properties.Settings.Default.ParameterPasswordHash;
-        private readonly bool p3;
-        private bool labT;
+        private readonly string _PasswordHash = Properties.Settings.Default.ParameterPasswordHash;
+        private readonly bool _PasswordConfigured;
+        private bool _PasswordEntered;
         private bool AllowRemember;
         private readonly string _Manu;
         private readonly string _ProductName;
@@ -673,9 +673,9 @@ namespace WPC40
             Assembly assembly = Assembly.GetExecutingAssembly();
             _Manu = assembly.GetCustomAttribute<AssemblyCompanyAttribute>().Company;
             _ProductName = assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
-            p3 = !string.IsNullOrEmpty(lab);
+            _PasswordConfigured = !string.IsNullOrEmpty(_PasswordHash);
             RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\" + _Manu + @"\" + _ProductName);
-            labT = p3 && lab.Equals(key.GetValue("lab"));
+            _PasswordEntered = _PasswordConfigured && _PasswordHash.Equals(key.GetValue("lab"));
             key.Close();
 
             // Button_save_PC_Click resets _OfflinePara: offline editing goes on after a save
@@ -711,12 +711,12 @@ namespace WPC40
             }
         }
 
-        public string GetLab()
+        public string GetPasswordHash()
         {
-            return lab;
+            return _PasswordHash;
         }
 
-        public bool GetBoolean()
+        public bool GetAllowRemember()
         {
             return AllowRemember;
         }

@@ -39,7 +39,7 @@ namespace WPC40
 
         public static String EnsureExecute()
         {
-            AllowRemember = MainWindow.AppWindow.GetBoolean();
+            AllowRemember = MainWindow.AppWindow.GetAllowRemember();
             WindowPassword winpass = new WindowPassword();
             winpass.Owner = MainWindow.AppWindow;
             winpass.ShowDialog();
@@ -57,28 +57,25 @@ namespace WPC40
             {
                 //riscrivere la chiave per la password
 
-                string hash = MainWindow.AppWindow.GetLab();
+                string hash = MainWindow.AppWindow.GetPasswordHash();
                 string software = MainWindow.AppWindow.GetSoftware();
                 string manufacturer = MainWindow.AppWindow.GetManufacturer();
                 string path = "SOFTWARE\\" + manufacturer + "\\" + software;
 
-                RegistryKey root = null;
+                string user = Environment.UserDomainName + "\\" + Environment.UserName;
 
-                string usertemp = Environment.UserDomainName + "\\" + Environment.UserName;
-
-                root = Registry.CurrentUser;
-                RegistryKey key1 = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
-                RegistrySecurity rs = key1.GetAccessControl();
-                RegistryAccessRule accRule = new RegistryAccessRule(usertemp,
+                RegistryKey key = Registry.CurrentUser.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
+                RegistrySecurity rs = key.GetAccessControl();
+                RegistryAccessRule accRule = new RegistryAccessRule(user,
                     RegistryRights.FullControl,
                     InheritanceFlags.None,
                     PropagationFlags.None,
                     AccessControlType.Allow);
                 rs.AddAccessRule(accRule);
 
-                key1.SetAccessControl(rs);
-                key1.SetValue("lab", hash);
-                key1.Close();
+                key.SetAccessControl(rs);
+                key.SetValue("lab", hash);
+                key.Close();
             }
             Close();
         }
@@ -90,7 +87,7 @@ namespace WPC40
                 //Controlla se la password in memoria corrisponde alla password inserita nella casella di testo
 
                 CheckBox ckb = (CheckBox)sender;
-                string old_password = MainWindow.AppWindow.GetLab();
+                string old_password = MainWindow.AppWindow.GetPasswordHash();
                 string new_password = MainWindow.AppWindow.hash(tbPassword.Password);
 
                 if (old_password != new_password)
@@ -103,10 +100,8 @@ namespace WPC40
                 check = ckb.IsChecked == true;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string message = ex.Message;
-
             }
         }
 
