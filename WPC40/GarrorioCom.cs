@@ -176,7 +176,6 @@ namespace WPC40
 
         public int WriteOffline(string path, int moduleIndex, string id, string comment)
         {
-            int Index = 0;
             XmlDocument xDocument = new XmlDocument();
             xDocument.Load(path);
 
@@ -259,7 +258,6 @@ namespace WPC40
                             }
                         }
                     }
-                    Index++;
                 }
             }
 
@@ -496,7 +494,7 @@ namespace WPC40
             String id = "";
             if (ModulNode != null)
             {
-                id = ((XmlElement)ModulNode).Attributes["ID"].Value;
+                id = ModulNode.Attributes["ID"].Value;
                 if (id.Reverse().FirstOrDefault() == ')')
                 {
                     int lidx = id.LastIndexOf("(");
@@ -648,8 +646,7 @@ namespace WPC40
                     });
                 }
 
-            string ret = id;
-            return ret;
+            return id;
         }
 
         /// <summary>
@@ -693,7 +690,6 @@ namespace WPC40
                         Thread.Sleep(150);
                         if (myserP.BaudRate == 19200 && _inbuf.Contains(">"))
                         {
-                            int tempBaud = myserP.BaudRate;
                             myserP.DiscardInBuffer();
                             _baud = myserP.BaudRate;
                             _flgAutobaud = false;
@@ -731,7 +727,6 @@ namespace WPC40
                         }
                         else if (_inbuf.Contains("\r\n"))
                         {
-                            int tempBaud = myserP.BaudRate;
                             _halfDuplex = false;
 
                             if (autoID)
@@ -762,8 +757,6 @@ namespace WPC40
 
                             if (myserP.BaudRate != ChosenBaudRate && ChosenBaudRate > 0)
                             {
-                                tempBaud /= 9600;
-
                                 // Port schliessen und wieder öffnen mit Start Baudrate
                                 myserP.Close();
                                 myserP.Open();
@@ -771,7 +764,7 @@ namespace WPC40
                                 myserP.DiscardInBuffer();
 
                                 // Moduleneustart
-                                tempBaud = ChosenBaudRate / 9600;
+                                int tempBaud = ChosenBaudRate / 9600;
                                 myserP.Write("BR " + tempBaud.ToString() + "\r");
                                 autobaudtimer.Start();
                                 while (!_flgTimeoutAutoB);
@@ -974,15 +967,14 @@ namespace WPC40
 
                 return _returnbuf;
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                string Msg = exception.Message;
                 return "ERROR!!";
             }
         }
 
 
-        public string SendCommandAndWaitForResul(string befehl)
+        public string SendCommandAndWaitForResult(string befehl)
         {
             myserP.DataReceived -= DataReceivedHandler;
 
@@ -1098,10 +1090,9 @@ namespace WPC40
 
                 return _returnbuf;
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 Comtimer.Enabled = false;
-                string Msg = exception.Message;
                 return "ERROR!!";
             }
             finally
@@ -1227,11 +1218,8 @@ namespace WPC40
 
         public int QueeryAllValues(bool DontLookForMode)
         {
-            DateTime qvstart = DateTime.Now;
-
             string returnbuf;
-            bool ModeNotInList = false;
-            ModeNotInList = DontLookForMode;
+            bool ModeInList = DontLookForMode;
             try
             {
                 if (_listeCommands.Any(x => x.VType == 25 && x.Type != 1))
@@ -1328,12 +1316,12 @@ namespace WPC40
 
                         if (iitem.Name == "MODE")
                         {
-                            ModeNotInList = true;
+                            ModeInList = true;
                         }
                     }
 
                     // Check for MODE manually
-                    if (!ModeNotInList)
+                    if (!ModeInList)
                     {
                         string Modes = SendCommand("MODE ?");
                         _listeCommands.Add(new LiCommands
@@ -1346,7 +1334,7 @@ namespace WPC40
                             VType = 8,
                             Min = 128,
                             Max = 0,
-                            GCode = 0x7FFFFFFF
+                            GCode = int.MaxValue
                         });
 
                         LiCommands mode = _listeCommands[_listeCommands.Count - 1];
@@ -1355,19 +1343,11 @@ namespace WPC40
                         mode.NoOfOptions = mode.Options.Length;
                     }
 
-                    DateTime qvend = DateTime.Now;
-                    double querrytime = (qvend - qvstart).TotalSeconds;
-
                     return 1;
                 }
                 else
                 {
-                    int RetVal = QueeryAllValuesOld(DontLookForMode);
-
-                    DateTime qvend = DateTime.Now;
-                    double querrytime = (qvend - qvstart).TotalSeconds;
-
-                    return RetVal;
+                    return QueeryAllValuesOld(DontLookForMode);
                 }
             }
             catch (Exception)
@@ -1379,8 +1359,7 @@ namespace WPC40
         public int QueeryAllValuesOld(bool DontLookForMode)
         {
             string returnbuf;
-            bool ModeNotInList = false;
-            ModeNotInList = DontLookForMode;
+            bool ModeInList = DontLookForMode;
 
             try
             {
@@ -1443,12 +1422,12 @@ namespace WPC40
 
                     if (iitem.Name == "MODE")
                     {
-                        ModeNotInList = true;
+                        ModeInList = true;
                     }
                 }
 
                 // Check for MODE manually
-                if (!ModeNotInList)
+                if (!ModeInList)
                 {
                     string Modes = SendCommand("MODE ?");
                     _listeCommands.Add(new LiCommands
@@ -1481,8 +1460,7 @@ namespace WPC40
         public int QueeryAllValuesCategorySwitch(bool DontLookForMode, int acode)
         {
             string returnbuf;
-            bool ModeNotInList = false;
-            ModeNotInList = DontLookForMode;
+            bool ModeInList = DontLookForMode;
 
 
             List<LiCommands> categoryliste = new List<LiCommands>();
@@ -1593,12 +1571,12 @@ namespace WPC40
 
                         if (iitem.Name == "MODE")
                         {
-                            ModeNotInList = true;
+                            ModeInList = true;
                         }
                     }
 
                     // Check for MODE manually
-                    if (!ModeNotInList)
+                    if (!ModeInList)
                     {
                         string Modes = SendCommand("MODE ?");
                         _listeCommands.Add(new LiCommands
@@ -1624,8 +1602,7 @@ namespace WPC40
                 }
                 else
                 {
-                    int RetVal = QueeryAllValuesOld(DontLookForMode);
-                    return RetVal;
+                    return QueeryAllValuesOld(DontLookForMode);
                 }
             }
             catch (Exception)
@@ -1898,7 +1875,6 @@ namespace WPC40
             SerialPort serialPort = (SerialPort)sender;
 
             string returnStr = "";
-            string inan = "";
 
             if (_flgAutobaud)
             {
@@ -1964,7 +1940,7 @@ namespace WPC40
                                 returnStr = _inbuf.Replace(_ActualCommand + " ", "");
                                 if ((_ActualCommand == "ACODE") && (returnStr.Trim().StartsWith("command error!")))
                                 {
-                                    returnStr = "2147483647";
+                                    returnStr = int.MaxValue.ToString();
                                 }
                                 returnStr = returnStr.Replace("\r\n>", "");
                             }
@@ -2003,7 +1979,6 @@ namespace WPC40
                         if ((_inbuf.Contains("\r\n>")) || (_inbuf.Contains("CMD>")))
                         {
                             _inbuf = _inbuf.Replace("CMD>", "");
-                            int readoutpos = 0;
 
                             _NoOfObjects = 0;
                             returnStr = "";
@@ -2068,7 +2043,7 @@ namespace WPC40
                 {
                     if (_fwUflashing && _halfDuplex)
                     {
-                        inan = serialPort.ReadExisting(); // Just Eat it
+                        serialPort.ReadExisting(); // Just Eat it
                         _inbuf = ".";
                     }
                     else
