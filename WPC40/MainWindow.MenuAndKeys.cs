@@ -82,7 +82,7 @@ namespace WPC40
         if (File.Exists(datei)) File.Delete(datei);
         File.WriteAllLines(datei, lines.ToArray(), Encoding.Default);
       }
-      catch (Exception ex) { }
+      catch (Exception) { }
     }
 
     #endregion
@@ -148,7 +148,7 @@ namespace WPC40
 
       if (_PasswordEntered)
       {
-        _ActualAcode = 2147483647; //Password
+        _ActualAcode = int.MaxValue; //Password
       }
       else
       {
@@ -157,13 +157,12 @@ namespace WPC40
 
       bool newmodul = false;
       int ModuleNr = 0;
-      string outputfile = "";
       bool newhead = false;
       string S_Note = "";
       SaveFileDialog saveFileDialog = new SaveFileDialog()
       {
         Title = LanguageDictionary.Current.Translate<string>("OfflineWindowTLDialogSave", "Content"),
-        Filter = _FileName.ToUpper() + "|*." + _FileName.ToLower(),
+        Filter = _FileExtension.ToUpper() + "|*." + _FileExtension.ToLower(),
         FileName = ModuleId.Replace("\n", ""),
         OverwritePrompt = true
       };
@@ -201,7 +200,6 @@ namespace WPC40
 
           doc.Load(saveFileDialog.FileName);
           newhead = true;
-          outputfile = saveFileDialog.FileName;
         }
         else
         {
@@ -215,8 +213,8 @@ namespace WPC40
 
         foreach (XmlNode n in docNode)
         {
-          var yourString = Regex.Replace(n.Attributes["ID"].Value, @"\r\n?|\n", "");
-          if (yourString == ModuleId)
+          var nodeId = Regex.Replace(n.Attributes["ID"].Value, @"\r\n?|\n", "");
+          if (nodeId == ModuleId)
           {
             if (n.Attributes["Note"].Value == S_Note)
             {
@@ -263,7 +261,7 @@ namespace WPC40
     {
       if (e.KeyboardDevice.Modifiers == ModifierKeys.Control)
       {
-        bool b = tbNavi.Visibility == Visibility.Visible;
+        bool naviVisible = tbNavi.Visibility == Visibility.Visible;
 
         switch (e.Key)
         {
@@ -279,27 +277,27 @@ namespace WPC40
             e.Handled = true;
             break;
           case Key.M:
-            if (b)
+            if (naviVisible)
               button_monitor.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             e.Handled = true;
             break;
           case Key.Q:
-            if (b)
+            if (naviVisible)
               button_scope.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             e.Handled = true;
             break;
           case Key.T:
-            if (b)
+            if (naviVisible)
               button_shell.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             e.Handled = true;
             break;
           case Key.L:
-            if (b)
+            if (naviVisible)
               button_parameters.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             e.Handled = true;
             break;
           case Key.H:
-            if (b)
+            if (naviVisible)
               button_parameters_help.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             e.Handled = true;
             break;
@@ -337,14 +335,13 @@ namespace WPC40
     private void ParameterSplitter_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
     {
       //Needed to get smaller thats why first the help,data is smaller then readjust help by simply moving
-      double boldd = GridPara.Width;
       GridParaHelpWidth = GridParaHelpWidth + e.HorizontalChange;
       if (GridParaHelpWidth < 400) GridParaHelpWidth = 400;
 
       gvParameters_GridViewColumn_3.Width = GridParaHelpWidth - 360;
 
       InitAnimation(GridParaHelpWidth);
-      myWidthAnimatedButtonStoryboard320to750d.Begin(GridPara);
+      gridParaWidthStoryboard.Begin(GridPara);
 
       GridCenter.ColumnDefinitions[0].Width = new GridLength(GridParaHelpWidth);
     }

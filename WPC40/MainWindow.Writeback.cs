@@ -211,8 +211,8 @@ namespace WPC40
                         StopMainTickTimer();
                         if (ListeProzessdatenSelected.Any(r => r.Key.ToLower() == ModuleId.ToLower()))
                         {
-                            String nodeNr = ListeProzessdatenSelected.Where(r => r.Key.ToLower() == ModuleId.ToLower()).FirstOrDefault().Key;
-                            ListeProzessdatenSelected.Remove(nodeNr);
+                            String processId = ListeProzessdatenSelected.Where(r => r.Key.ToLower() == ModuleId.ToLower()).FirstOrDefault().Key;
+                            ListeProzessdatenSelected.Remove(processId);
                         }
                         
                         button_id.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -236,19 +236,19 @@ namespace WPC40
                     {
                         item = Regex.Replace(item, @"\s+", " ");
                         string[] values = item.Split(stringSeparators_space, StringSplitOptions.None);
-                        int AnioAlredyIndex;
-                        if (int.TryParse(values[0], out AnioAlredyIndex))
+                        int decValue;
+                        if (int.TryParse(values[0], out decValue))
                         {
-                            actCommandInlisteCommandsAnz.AinPara[0] = (short)AnioAlredyIndex;
+                            actCommandInlisteCommandsAnz.AinPara[0] = (short)decValue;
                         }
 
-                        if (int.TryParse(values[1], out AnioAlredyIndex))
+                        if (int.TryParse(values[1], out decValue))
                         {
-                            actCommandInlisteCommandsAnz.AinPara[1] = (short)AnioAlredyIndex;
+                            actCommandInlisteCommandsAnz.AinPara[1] = (short)decValue;
                         }
-                        if (int.TryParse(values[2], out AnioAlredyIndex))
+                        if (int.TryParse(values[2], out decValue))
                         {
-                            actCommandInlisteCommandsAnz.AinPara[2] = (short)AnioAlredyIndex;
+                            actCommandInlisteCommandsAnz.AinPara[2] = (short)decValue;
                         }
                         actCommandInlisteCommandsAnz.AinMode = values[3];
                     }
@@ -287,7 +287,7 @@ namespace WPC40
                 }
                 else if ((WriteRules & 3) == 3)
                 {
-                    int resultID = DoID();
+                    DoID();
                     int i = 0;
                     foreach (LiCommands item1 in temp)
                     {
@@ -363,8 +363,7 @@ namespace WPC40
                     }
                     else
                     {
-                        string item;
-                        item = newvalue;
+                        string item = newvalue;
                         actCommandInlisteCommandsAnz.TextPara = item;
                         if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") actCommandInlisteCommandsAnz.NumPara = Convert.ToDouble(item);
                         else actCommandInlisteCommandsAnz.NumPara = Convert.ToDouble(item.Replace(".", ","));
@@ -376,32 +375,30 @@ namespace WPC40
 
                 if (ParaWriteable == (byte)PWclass.Combobox)
                 {
-                    string item;
-                    item = newvalue;
+                    string item = newvalue;
                     actCommandInlisteCommandsAnz.TextPara = item;
                     cbValue.SelectedItem = item;
                 }
                 if (ParaWriteable == (byte)PWclass.ANIO)
                 {
-                    string item;
-                    item = newvalue;
+                    string item = newvalue;
                     if (item != "")
                     {
                         item = Regex.Replace(item, @"\s+", " ");
                         string[] values = item.Split(stringSeparators_space, StringSplitOptions.None);
-                        int AnioAlredyIndex;
-                        if (int.TryParse(values[0], out AnioAlredyIndex))
+                        int decValue;
+                        if (int.TryParse(values[0], out decValue))
                         {
-                            actCommandInlisteCommandsAnz.AinPara[0] = (short)AnioAlredyIndex;
+                            actCommandInlisteCommandsAnz.AinPara[0] = (short)decValue;
                         }
 
-                        if (int.TryParse(values[1], out AnioAlredyIndex))
+                        if (int.TryParse(values[1], out decValue))
                         {
-                            actCommandInlisteCommandsAnz.AinPara[1] = (short)AnioAlredyIndex;
+                            actCommandInlisteCommandsAnz.AinPara[1] = (short)decValue;
                         }
-                        if (int.TryParse(values[2], out AnioAlredyIndex))
+                        if (int.TryParse(values[2], out decValue))
                         {
-                            actCommandInlisteCommandsAnz.AinPara[2] = (short)AnioAlredyIndex;
+                            actCommandInlisteCommandsAnz.AinPara[2] = (short)decValue;
                         }
                         actCommandInlisteCommandsAnz.AinMode = values[3];
                     }
@@ -418,7 +415,6 @@ namespace WPC40
                 listeCommandsAnz[ListenCommandsAnzIndex] = actCommandInlisteCommandsAnz;
 
                 cGarrorioCom.ListeCommands[CwComListIndex] = actCommandInlisteCommandsAnz;
-                List<LiCommands> temp = new List<LiCommands>(cGarrorioCom.ListeCommands);
 
 
                 ICollectionView view = CollectionViewSource.GetDefaultView(listeCommandsAnz);
@@ -433,7 +429,7 @@ namespace WPC40
         }
 
 
-        public void ReadParametersFromFileAsync(string file, int nodeNr)
+        public void ReadParametersFromFile(string file, int nodeNr)
         {
             MyOfflinewindow.Filename = Path.GetFileName(file);
 
@@ -496,7 +492,7 @@ namespace WPC40
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Title = LanguageDictionary.Current.Translate<string>("OfflineWindowTLDialogOpen", "Content"),
-                Filter = _FileName.ToUpper() + " files (*." + _FileName.ToLower() + ")|*." + _FileName.ToLower(),
+                Filter = _FileExtension.ToUpper() + " files (*." + _FileExtension.ToLower() + ")|*." + _FileExtension.ToLower(),
 
             };
 
@@ -522,16 +518,15 @@ namespace WPC40
                 }
                 Type myType = cGarrorioCom.ListeCommands.Where(x => x.Name == "MODE").ToList().First().GetType();
                 PropertyInfo[] myPropInfo = myType.GetProperties();
-                string[] italicArray = (string[])myPropInfo[15].GetValue(cGarrorioCom.ListeCommands.Where(x => x.Name == "MODE").ToList().First(), null);
-                string act_mode = cGarrorioCom.ListeCommands.Where(x => x.Name == "MODE").ToList().First().TextPara;
+                string[] modeOptions = (string[])myPropInfo[15].GetValue(cGarrorioCom.ListeCommands.Where(x => x.Name == "MODE").ToList().First(), null);
 
-                List<string> italicList = italicArray.Where<string>(x => x.Equals("ALL") || x.Equals("EXP")).ToList();
-                string modLoc = string.Empty;
-                if (italicList != null && italicList.Count > 0) modLoc = italicList.First();
+                List<string> fullAccessModes = modeOptions.Where<string>(x => x.Equals("ALL") || x.Equals("EXP")).ToList();
+                string fullAccessMode = string.Empty;
+                if (fullAccessModes != null && fullAccessModes.Count > 0) fullAccessMode = fullAccessModes.First();
 
-                if (modLoc != "")
+                if (fullAccessMode != "")
                 {
-                    WritebackChangedParamWhileConnect(modLoc, cGarrorioCom.ListeCommands.Where(x => x.Name == "MODE").ToList().First());
+                    WritebackChangedParamWhileConnect(fullAccessMode, cGarrorioCom.ListeCommands.Where(x => x.Name == "MODE").ToList().First());
                     cGarrorioCom.QueeryAllValues(true);
                 }
 
@@ -542,17 +537,17 @@ namespace WPC40
                 xmlDoc.Load(openFileDialog.FileName);
 
                 XmlNode Modul = xmlDoc.DocumentElement.ChildNodes[i];
-                XmlNode odNodeTemp = Modul.FirstChild;
-                XmlNode Comands = odNodeTemp.NextSibling;
-                XmlNode Prozessdaten = Comands.NextSibling;
-                XmlNode CpuLifeTime = Prozessdaten.NextSibling;
-                XmlNode WaveGenVersion = CpuLifeTime.NextSibling;
+                XmlNode CommandsNode = Modul.FirstChild;
+                XmlNode ProzessDataNode = CommandsNode.NextSibling;
+                XmlNode StatusInfoNode = ProzessDataNode.NextSibling;
+                XmlNode RemoteNode = StatusInfoNode.NextSibling;
+                XmlNode RCioNode = RemoteNode.NextSibling;
 
                 string modulTyp = "";
 
                 if (Modul != null)
                 {
-                    modulTyp = ((XmlElement)Modul).Attributes["ID"].Value;
+                    modulTyp = Modul.Attributes["ID"].Value;
 
                     //remove Node type of WaveGen with more than one node type and asks for one 
                     if (modulTyp.Reverse().FirstOrDefault() == ')')
@@ -564,7 +559,7 @@ namespace WPC40
 
 
 
-                foreach (XmlNode item in odNodeTemp.ChildNodes)
+                foreach (XmlNode item in CommandsNode.ChildNodes)
                 {
                     if (item.Attributes.Count > 0)
                     {
@@ -576,7 +571,7 @@ namespace WPC40
                     }
                 }
 
-                ReadParametersFromFileAsync(openFileDialog.FileName, i);
+                ReadParametersFromFile(openFileDialog.FileName, i);
 
                 MyOfflinewindow._enableBurnLocal = true;
 

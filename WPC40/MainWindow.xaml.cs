@@ -80,19 +80,14 @@ namespace WPC40
         private void EditParameter()
         {
             byte CommandType;
-            string ValueSel;
 
             WindowInputCC myWindowCC = null;
-
-            string[] stringSeparators_space = new string[] { " ", "  " };
 
             try
             {
                 Type selType = listViewPara.SelectedItem.GetType();
 
                 PropertyInfo[] selProperties = selType.GetProperties();
-                ValueSel = selProperties[2].GetValue(listViewPara.SelectedItem, null).ToString();
-
                 if (selProperties[2].GetValue(listViewPara.SelectedItem, null).ToString() == "LG" || selProperties[2].GetValue(listViewPara.SelectedItem, null).ToString() == "MODE")
                 {
 
@@ -230,23 +225,17 @@ namespace WPC40
         internal void refreshParamList(string comandName)        //for getting values via selected Param 
         {
             byte CommandType;
-            int gCode;
 
             string myValue;
-            int index, index2;
 
             string v = comandName;      //for value
             comandName = comandName.Split(' ')[0];
 
             LiCommands myCommand = listeCommandsAnz.FirstOrDefault(Command => Command.Name == comandName);           
-            index = listeCommandsAnz.IndexOf(myCommand);  //at listeCommandsAnz
             LiCommands backupCommand = cGarrorioCom.ListeCommands.FirstOrDefault(Command => Command.Name == comandName);
 
             if (backupCommand == null) return;
 
-            index2 = cGarrorioCom.ListeCommands.IndexOf(backupCommand);
-
-            gCode = backupCommand.GCode;
             CommandType = byte.Parse(backupCommand.Type.ToString());
 
             if (CommandType == 2)  // for text and num
@@ -322,13 +311,13 @@ namespace WPC40
                 Type selType = mode.GetType();
                 PropertyInfo[] selProperties = selType.GetProperties();
                 string comandName = selProperties[2].GetValue(mode).ToString();
-                string comandName1;
+                string SentName;
                 gCode = (int)selProperties[8].GetValue(mode);
 
                 LiCommands myCommand = listeCommandsAnz.FirstOrDefault(Command => Command.Name == comandName);   //at listeCommandsAnz
                 if (myCommand != null && myCommand.VType == 25 && myCommand.Type != 1)
-                    comandName1 = comandName + " F";
-                else comandName1 = comandName;
+                    SentName = comandName + " F";
+                else SentName = comandName;
 
 
                 indexAnz = listeCommandsAnz.IndexOf(myCommand);                                                     //at listeCommandsAnz
@@ -371,10 +360,10 @@ namespace WPC40
                     }
                     else
                     {
-                        string resultat = cGarrorioCom.SendCommand(comandName1 + " " + newvalue.Replace(",", "."), "");
+                        string resultat = cGarrorioCom.SendCommand(SentName + " " + newvalue.Replace(",", "."), "");
 
                         //--------------------     
-                        myValue = cGarrorioCom.SendCommand(comandName1, "").Trim();
+                        myValue = cGarrorioCom.SendCommand(SentName, "").Trim();
 
                         if (resultat.Contains("error"))
                         {
@@ -651,9 +640,9 @@ namespace WPC40
         private double _WidhtOfParaGridBeforeOffline;
         private GridLength _HeightOfStatusBeforeOffline;
         private string InitialDirectory = "";
-        private readonly string _FileName = "xml";
+        private readonly string _FileExtension = "xml";
         private double GridParaHelpWidth = 750;
-        private Storyboard myWidthAnimatedButtonStoryboard320to750d;
+        private Storyboard gridParaWidthStoryboard;
         private readonly Properties.Settings userPrefs = Properties.Settings.Default;
 
         // Parameter password: its hash comes from the configuration, empty when none is configured
@@ -871,8 +860,8 @@ namespace WPC40
         {
             DoubleAnimation widthAnimation = new DoubleAnimation(GridPara.ActualWidth, width, TimeSpan.FromMilliseconds(300)) { FillBehavior = FillBehavior.Stop };
             Storyboard.SetTargetProperty(widthAnimation, new PropertyPath(WidthProperty));
-            myWidthAnimatedButtonStoryboard320to750d = new Storyboard();
-            myWidthAnimatedButtonStoryboard320to750d.Children.Add(widthAnimation);
+            gridParaWidthStoryboard = new Storyboard();
+            gridParaWidthStoryboard.Children.Add(widthAnimation);
             GridPara.Width = width;   // kept when the animation stops
         }
 
@@ -1004,7 +993,7 @@ namespace WPC40
             SwitchGuiState(GuiStates.IdParam);
             gvParameters_GridViewColumn_3.Width = GridParaHelpWidth - 360;
             InitAnimation(GridParaHelpWidth);
-            myWidthAnimatedButtonStoryboard320to750d.Begin(GridPara);
+            gridParaWidthStoryboard.Begin(GridPara);
             GridCenter.ColumnDefinitions[0].Width = new GridLength(GridParaHelpWidth);
         }
 
@@ -1065,7 +1054,7 @@ namespace WPC40
             OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Title = LanguageDictionary.Current.Translate<string>("OfflineWindowTLDialogOpen", "Content"),
-                Filter = _FileName.ToUpper() + " files (*." + _FileName.ToLower() + ")|*." + _FileName.ToLower()
+                Filter = _FileExtension.ToUpper() + " files (*." + _FileExtension.ToLower() + ")|*." + _FileExtension.ToLower()
             };
             if (openFileDialog.ShowDialog() != true) return;
 
@@ -1079,7 +1068,7 @@ namespace WPC40
             MyOfflinewindow._FilenameAndPath = openFileDialog.FileName;
             MyOfflinewindow.Get_modules_in_file(openFileDialog.FileName);
             MyOfflinewindow.cbModules.SelectedIndex = 0;
-            ReadParametersFromFileAsync(openFileDialog.FileName, 0);
+            ReadParametersFromFile(openFileDialog.FileName, 0);
             SwitchGuiState(GuiStates.OfflinePara);
             MyOfflinewindow.Show();
         }

@@ -49,7 +49,7 @@ namespace WPC40
             if (cbModules.SelectedIndex < 0) return;
             tbNotes.Text = _notes[cbModules.SelectedIndex];
             // offline: show the parameters of the chosen module
-            if (_offline && IsLoaded) MainWindow.AppWindow.ReadParametersFromFileAsync(_FilenameAndPath, cbModules.SelectedIndex);
+            if (_offline && IsLoaded) MainWindow.AppWindow.ReadParametersFromFile(_FilenameAndPath, cbModules.SelectedIndex);
         }
 
         /// <summary>
