@@ -1071,18 +1071,18 @@ namespace WPC40
             }
           if(info.ChartElement == ChartElement.PlotArea && info.Series != seriesM2 && info.Series != null)
             {
-            double valuesX = System.Convert.ToDouble(info.X);
-            double valueSymbol = System.Convert.ToDouble(info.Y);
+            double valueX = System.Convert.ToDouble(info.X);
+            double valueY = System.Convert.ToDouble(info.Y);
 
             _ptsM2.Clear();
-            _ptsM2.Add(new Point(valuesX - int.Parse(cbTimebase.Text) * 10, valueSymbol));
-            _ptsM2.Add(new Point(valuesX + int.Parse(cbTimebase.Text) * 10, valueSymbol));
-            _ptsM2.Add(new Point(valuesX, valueSymbol));
-            _ptsM2.Add(new Point(valuesX, info.Series.AxisY.Min));
-            _ptsM2.Add(new Point(valuesX, info.Series.AxisY.Max));
+            _ptsM2.Add(new Point(valueX - int.Parse(cbTimebase.Text) * 10, valueY));
+            _ptsM2.Add(new Point(valueX + int.Parse(cbTimebase.Text) * 10, valueY));
+            _ptsM2.Add(new Point(valueX, valueY));
+            _ptsM2.Add(new Point(valueX, info.Series.AxisY.Min));
+            _ptsM2.Add(new Point(valueX, info.Series.AxisY.Max));
 
-            sbix2.Content = valuesX.ToString();
-            sbiy2.Content = valueSymbol.ToString();
+            sbix2.Content = valueX.ToString();
+            sbiy2.Content = valueY.ToString();
 
             if(_ptsM1.Count == 5)
               {
@@ -1109,18 +1109,18 @@ namespace WPC40
             }
           if(info.ChartElement == ChartElement.PlotArea && info.Series != seriesM1 && info.Series != null)
             {
-            double valueSymbol = System.Convert.ToDouble(info.Y);
-            double valuesX = System.Convert.ToDouble(info.X);
+            double valueY = System.Convert.ToDouble(info.Y);
+            double valueX = System.Convert.ToDouble(info.X);
 
             _ptsM1.Clear();
-            _ptsM1.Add(new Point(valuesX - int.Parse(cbTimebase.Text) * 10, valueSymbol));
-            _ptsM1.Add(new Point(valuesX + int.Parse(cbTimebase.Text) * 10, valueSymbol));
-            _ptsM1.Add(new Point(valuesX, valueSymbol));
-            _ptsM1.Add(new Point(valuesX, info.Series.AxisY.Min));
-            _ptsM1.Add(new Point(valuesX, info.Series.AxisY.Max));
+            _ptsM1.Add(new Point(valueX - int.Parse(cbTimebase.Text) * 10, valueY));
+            _ptsM1.Add(new Point(valueX + int.Parse(cbTimebase.Text) * 10, valueY));
+            _ptsM1.Add(new Point(valueX, valueY));
+            _ptsM1.Add(new Point(valueX, info.Series.AxisY.Min));
+            _ptsM1.Add(new Point(valueX, info.Series.AxisY.Max));
 
-            sbix1.Content = valuesX.ToString();
-            sbiy1.Content = valueSymbol.ToString();
+            sbix1.Content = valueX.ToString();
+            sbiy1.Content = valueY.ToString();
 
 
             if(_ptsM2.Count == 5)
@@ -1236,7 +1236,6 @@ namespace WPC40
           if(_pts1b.Count > 0)
             {
             dynamic Datasheet = new ExpandoObject();
-            dynamic Datasheet2 = new ExpandoObject();
 
             int totalCaptureTime = (int)_pts1b[_pts1b.Count - 1].X;
 
@@ -1255,16 +1254,6 @@ namespace WPC40
             List<ScopePoints> excelLine = new List<ScopePoints>();
 
             LengthOfMeasurement = _pts1b.Count;
-
-            byte chvalues = 0b0000;
-            if((bool)ckbCh1.IsChecked)
-              chvalues |= 0b0001;
-            if((bool)ckbCh2.IsChecked)
-              chvalues |= 0b0010;
-            if((bool)ckbCh3.IsChecked)
-              chvalues |= 0b0100;
-            if((bool)ckbCh4.IsChecked)
-              chvalues |= 0b1000;
 
 
             for(var i = 0; i < LengthOfMeasurement; i++)
@@ -1406,9 +1395,9 @@ namespace WPC40
       public void ReadExcelData()
         {
         StopScope();
-        var csv2 = new OpenFileDialog { Title = "Load scope data (CSV)", Filter = "CSV|*.csv" };
+        var openFileDialog = new OpenFileDialog { Title = "Load scope data (CSV)", Filter = "CSV|*.csv" };
 
-        if(csv2.ShowDialog() == true)
+        if(openFileDialog.ShowDialog() == true)
           {
           try
             {
@@ -1423,7 +1412,7 @@ namespace WPC40
             });
             chart.Rendered += Chart_Rendered;
 
-            using(Stream stream = new FileStream(csv2.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using(Stream stream = new FileStream(openFileDialog.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using(var reader = new StreamReader(stream))
             using(var csv = new CsvHelper.CsvReader(reader))
               {
@@ -1504,7 +1493,7 @@ namespace WPC40
 
               while(csv.Read())
                 {
-                var record = csv.GetRecord<ScopePoints2>();
+                var record = csv.GetRecord<ScopePointsText>();
                 ScopePoints pts = new ScopePoints();
                 pts.Time = System.Convert.ToInt32(record.Time);
                 if(record.Channel1.Contains(","))

@@ -19,7 +19,7 @@ namespace WPC40
         public double Channel4 { get; set; }
     }
 
-    public class ScopePoints2
+    public class ScopePointsText
     {
         public string Time { get; set; }
         public string Channel1 { get; set; }
