@@ -31,7 +31,7 @@ namespace WPClatencySetter
                 edit.SetAccessControl(acl);
                 edit.SetValue("LatencyTimer", 1);
                 edit.Close();
-                return 0;
+                return (int)ExitCode.Success;
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException)
             {
@@ -39,7 +39,7 @@ namespace WPClatencySetter
             }
             catch (Exception)
             {
-                return 10;
+                return (int)ExitCode.UnknownError;
             }
         }
     }
