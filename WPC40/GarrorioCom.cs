@@ -208,7 +208,7 @@ namespace WPC40
                         newel = (XmlElement)myNode;
                         XmlElement ParaNode = (XmlElement)(myNode.FirstChild);
 
-                        if (iitem.Type == 2 || iitem.Type == 1)
+                        if (iitem.Type == (int)PWclass.Number || iitem.Type == (int)PWclass.Combobox)
                         {
                             newel.SetAttribute("Name", iitem.Name);
                             newel.SetAttribute("AType", iitem.AType.ToString());
@@ -220,13 +220,13 @@ namespace WPC40
                             newel.SetAttribute("Min", iitem.Min.ToString());
                             newel.SetAttribute("Max", iitem.Max.ToString());
                             newel.SetAttribute("GCode", iitem.GCode.ToString());
-                            if (iitem.Type == 2)
+                            if (iitem.Type == (int)PWclass.Number)
                                 ParaNode.SetAttribute("Val", iitem.TextPara);
-                            if (iitem.Type == 1)
+                            if (iitem.Type == (int)PWclass.Combobox)
                                 ParaNode.SetAttribute("Txt", iitem.TextPara);
                         }
 
-                        else if (iitem.Type == 7)
+                        else if (iitem.Type == (int)PWclass.ANIO)
                         {
                             ParaNode.SetAttribute("A", iitem.AinPara[0].ToString());
                             ParaNode.SetAttribute("B", iitem.AinPara[1].ToString());
@@ -234,7 +234,7 @@ namespace WPC40
                             ParaNode.SetAttribute("X", iitem.AinMode);
                         }
 
-                        else if (iitem.Type == 6)
+                        else if (iitem.Type == (int)PWclass.PolyKennlinie)
                         {
                             int from = iitem.Min / 1000;
                             int k = 0;
@@ -311,20 +311,20 @@ namespace WPC40
                         CCmd.Attributes.Append(atr);
 
                         XmlElement Para = xDocument.CreateElement("Para");
-                        if (iitem.Type == 2)
+                        if (iitem.Type == (int)PWclass.Number)
                         {
                             atr = xDocument.CreateAttribute("Val");
                             atr.Value = iitem.TextPara;
                             Para.Attributes.Append(atr);
                         }
-                        else if (iitem.Type == 1)
+                        else if (iitem.Type == (int)PWclass.Combobox)
                         {
                             atr = xDocument.CreateAttribute("Txt");
                             atr.Value = iitem.TextPara;
                             Para.Attributes.Append(atr);
                         }
 
-                        else if (iitem.Type == 7)
+                        else if (iitem.Type == (int)PWclass.ANIO)
                         {
                             atr = xDocument.CreateAttribute("A");
                             atr.Value = iitem.AinPara[0].ToString();
@@ -339,7 +339,7 @@ namespace WPC40
                             atr.Value = iitem.AinMode;
                             Para.Attributes.Append(atr);
                         }
-                        else if (iitem.Type == 6)
+                        else if (iitem.Type == (int)PWclass.PolyKennlinie)
                         {
                             int from = iitem.Min / 1000;
                             int k = 0;
@@ -523,14 +523,14 @@ namespace WPC40
 
                     LiCommands liCommands = _listeCommands[_listeCommands.Count - 1];
 
-                    if (liCommands.Type == 2)
+                    if (liCommands.Type == (int)PWclass.Number)
                     {
                         double.TryParse(node.FirstChild.Attributes["Val"]?.InnerText, out double NumPara);
                         liCommands.NumPara = NumPara;
                         liCommands.TextPara = node.FirstChild.Attributes["Val"]?.InnerText;
                     }
 
-                    if (liCommands.Type == 1)
+                    if (liCommands.Type == (int)PWclass.Combobox)
                     {
                         liCommands.TextPara = node.FirstChild.Attributes["Txt"]?.InnerText;
 
@@ -549,7 +549,7 @@ namespace WPC40
                         }
                     }
 
-                    if (liCommands.Type == 7)
+                    if (liCommands.Type == (int)PWclass.ANIO)
                     {
                         liCommands.AinPara[0] = short.Parse(node.FirstChild.Attributes["A"]?.InnerText);
                         liCommands.AinPara[1] = short.Parse(node.FirstChild.Attributes["B"]?.InnerText);
@@ -564,7 +564,7 @@ namespace WPC40
                             node.FirstChild.Attributes["X"]?.InnerText;
                     }
 
-                    if (liCommands.Type == 6)
+                    if (liCommands.Type == (int)PWclass.PolyKennlinie)
                     {
                         int from = liCommands.Min / 1000;
                         for (int i = -10; i <= 10; i++)
@@ -1222,7 +1222,7 @@ namespace WPC40
             bool ModeInList = DontLookForMode;
             try
             {
-                if (_listeCommands.Any(x => x.VType == 25 && x.Type != 1))
+                if (_listeCommands.Any(x => x.VType == 25 && x.Type != (int)PWclass.Combobox))
                 {
                     foreach (LiCommands iitem in _listeCommands)
                     {
@@ -1232,7 +1232,7 @@ namespace WPC40
                         string returnStr = string.Empty;
                         Thread.Sleep(30);
 
-                        if (iitem.VType == 25 && iitem.Type != 1)
+                        if (iitem.VType == 25 && iitem.Type != (int)PWclass.Combobox)
                             returnStr = iitem.Name + " F";
                         else
                             returnStr = iitem.Name;
@@ -1245,7 +1245,7 @@ namespace WPC40
                         else
                             iitem.TextPara = returnbuf.Trim();
 
-                        if (iitem.VType == 25 && iitem.Type != 1 && iitem.TextPara == "0")
+                        if (iitem.VType == 25 && iitem.Type != (int)PWclass.Combobox && iitem.TextPara == "0")
                         {
                             if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                 iitem.TextPara = "0.0";
@@ -1253,9 +1253,9 @@ namespace WPC40
                                 iitem.TextPara = "0,0";
                         }
 
-                        if (iitem.Type == 2)
+                        if (iitem.Type == (int)PWclass.Number)
                         {
-                            if (iitem.VType == 25 && iitem.Type != 1)
+                            if (iitem.VType == 25 && iitem.Type != (int)PWclass.Combobox)
                             {
                                 if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                 {
@@ -1281,7 +1281,7 @@ namespace WPC40
                             }
                         }
 
-                        if (iitem.Type == 7)
+                        if (iitem.Type == (int)PWclass.ANIO)
                         {
                             if (returnbuf != "")
                             {
@@ -1309,7 +1309,7 @@ namespace WPC40
                             }
                         }
 
-                        if (iitem.Type == 6)
+                        if (iitem.Type == (int)PWclass.PolyKennlinie)
                         {
                             QueeryCCValues(iitem);
                         }
@@ -1373,7 +1373,7 @@ namespace WPC40
                     returnbuf = returnbuf.Replace(iitem.Name, "");
                     if (returnbuf != "") iitem.TextPara = returnbuf.Trim();
 
-                    if (iitem.Type == 2)
+                    if (iitem.Type == (int)PWclass.Number)
                     {
                         if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                         {
@@ -1392,7 +1392,7 @@ namespace WPC40
                     }
 
 
-                    if (iitem.Type == 7)
+                    if (iitem.Type == (int)PWclass.ANIO)
                     {
                         if (returnbuf != "")
                         {
@@ -1415,7 +1415,7 @@ namespace WPC40
                         }
                     }
 
-                    if (iitem.Type == 6)
+                    if (iitem.Type == (int)PWclass.PolyKennlinie)
                     {
                         QueeryCCValues(iitem);
                     }
@@ -1477,7 +1477,7 @@ namespace WPC40
 
             try
             {
-                if (categoryliste.Any(x => x.VType == 25 && x.Type != 1))
+                if (categoryliste.Any(x => x.VType == 25 && x.Type != (int)PWclass.Combobox))
                 {
                     foreach (LiCommands iitem in categoryliste)
                     {
@@ -1487,7 +1487,7 @@ namespace WPC40
                         string returnStr = string.Empty;
                         Thread.Sleep(30);
 
-                        if (iitem.VType == 25 && iitem.Type != 1)
+                        if (iitem.VType == 25 && iitem.Type != (int)PWclass.Combobox)
                             returnStr = iitem.Name + " F";
                         else
                             returnStr = iitem.Name;
@@ -1500,7 +1500,7 @@ namespace WPC40
                         else
                             iitem.TextPara = returnbuf.Trim();
 
-                        if (iitem.VType == 25 && iitem.Type != 1 && iitem.TextPara == "0")
+                        if (iitem.VType == 25 && iitem.Type != (int)PWclass.Combobox && iitem.TextPara == "0")
                         {
                             if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                 iitem.TextPara = "0.0";
@@ -1508,9 +1508,9 @@ namespace WPC40
                                 iitem.TextPara = "0,0";
                         }
 
-                        if (iitem.Type == 2)
+                        if (iitem.Type == (int)PWclass.Number)
                         {
-                            if (iitem.VType == 25 && iitem.Type != 1)
+                            if (iitem.VType == 25 && iitem.Type != (int)PWclass.Combobox)
                             {
                                 if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                 {
@@ -1536,7 +1536,7 @@ namespace WPC40
                             }
                         }
 
-                        if (iitem.Type == 7)
+                        if (iitem.Type == (int)PWclass.ANIO)
                         {
                             if (returnbuf != "")
                             {
@@ -1564,7 +1564,7 @@ namespace WPC40
                             }
                         }
 
-                        if (iitem.Type == 6)
+                        if (iitem.Type == (int)PWclass.PolyKennlinie)
                         {
                             QueeryCCValues(iitem);
                         }
@@ -1667,7 +1667,7 @@ namespace WPC40
                         }
 
                         // Commands
-                        if (parsType == 1 || parsType == 2 || parsType == 6 || parsType == 7 || parsType == 5)
+                        if (parsType == (int)PWclass.Combobox || parsType == (int)PWclass.Number || parsType == (int)PWclass.PolyKennlinie || parsType == (int)PWclass.ANIO || parsType == 5)
                         {
                             _listeCommands.Add(new LiCommands
                             {
@@ -1692,7 +1692,7 @@ namespace WPC40
                             }
                             // Option Parameter
 
-                            if (liCommands.Type == 1)
+                            if (liCommands.Type == (int)PWclass.Combobox)
                             {
                                 liCommands.Options = liCommands.VList.Split(
                                 stringSeparators, StringSplitOptions.None);

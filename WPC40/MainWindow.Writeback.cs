@@ -55,7 +55,7 @@ namespace WPC40
                 LiCommands actCommandInlisteCommandsAnz = listeCommandsAnz.FirstOrDefault(Command => Command.Name == comandName);
 
                 string SentName;
-                if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1) SentName = comandName + " F";
+                if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != (int)PWclass.Combobox) SentName = comandName + " F";
                 else SentName = comandName;
 
 
@@ -120,7 +120,7 @@ namespace WPC40
 
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".");
                                 else this.tbValue.Text = float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",");
-                                if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1 && this.tbValue.Text == "0")
+                                if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != (int)PWclass.Combobox && this.tbValue.Text == "0")
                                 {
                                     if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = "0";
                                     else this.tbValue.Text = "0";
@@ -128,7 +128,7 @@ namespace WPC40
 
 
                             }
-                            else if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1)
+                            else if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != (int)PWclass.Combobox)
                             {
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(",", ".");
                                 else actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");
@@ -143,7 +143,7 @@ namespace WPC40
 
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(",", ".");
                                 else this.tbValue.Text = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");
-                                if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1 && this.tbValue.Text == "0")
+                                if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != (int)PWclass.Combobox && this.tbValue.Text == "0")
                                 {
                                     if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = "0.0";
                                     else this.tbValue.Text = "0,0";
@@ -169,7 +169,7 @@ namespace WPC40
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") this.tbValue.Text = float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".");
                                 else this.tbValue.Text = float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",");
                             }
-                            else if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != 1)
+                            else if (actCommandInlisteCommandsAnz.VType == 25 && actCommandInlisteCommandsAnz.Type != (int)PWclass.Combobox)
                             {
                                 if (System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".") actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(",", ".") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(",", ".");
                                 else actCommandInlisteCommandsAnz.TextPara = (item.Contains("E") || item.Contains("e") || item.Contains(".") || item.Contains(",")) ? float.Parse(item, CultureInfo.InvariantCulture).ToString().Replace(".", ",") : float.Parse(item, CultureInfo.InvariantCulture).ToString("0.0").Replace(".", ",");

@@ -122,7 +122,7 @@ namespace WPC40
 
                 LiCommands selEntry = listViewPara.Items[listViewPara.SelectedIndex] as LiCommands;
 
-                if (CommandType == 2 || CommandType == 1)  // for text and num
+                if (CommandType == (byte)PWclass.Number || CommandType == (byte)PWclass.Combobox)  // for text and num
                 {
                     WindowInputTextNum myWindowTN = new WindowInputTextNum((LiCommands)listViewPara.SelectedItem)                    
                     {
@@ -144,7 +144,7 @@ namespace WPC40
 
                 }
 
-                if (CommandType == 7)
+                if (CommandType == (byte)PWclass.ANIO)
                 {
                     WindowInputAin myWindowAin = new WindowInputAin((LiCommands)listViewPara.SelectedItem)
                     {
@@ -165,7 +165,7 @@ namespace WPC40
                     }
                 }   
 
-                if (CommandType == 6)
+                if (CommandType == (byte)PWclass.PolyKennlinie)
                 {
                     LiCommands myValues = (LiCommands)listViewPara.SelectedItem;
 
@@ -238,7 +238,7 @@ namespace WPC40
 
             CommandType = byte.Parse(backupCommand.Type.ToString());
 
-            if (CommandType == 2)  // for text and num
+            if (CommandType == (byte)PWclass.Number)  // for text and num
             {
                 myValue = cGarrorioCom.SendCommand(v, "").Trim();
                 if (v.Contains(" ") && v.Split(' ')[1] == "F") backupCommand.TextPara = float.Parse(myValue, CultureInfo.InvariantCulture).ToString();
@@ -253,7 +253,7 @@ namespace WPC40
                 if (myCommand != null) { listViewPara.ItemsSource = null; listViewPara.ItemsSource = listeCommandsAnz; }
             }
 
-            if (CommandType == 1)  // for text and num
+            if (CommandType == (byte)PWclass.Combobox)  // for text and num
             {
                 myValue = cGarrorioCom.SendCommand(comandName, "").Trim();
                 backupCommand.TextPara = myValue;
@@ -261,7 +261,7 @@ namespace WPC40
                 if (myCommand != null) { listViewPara.ItemsSource = null; listViewPara.ItemsSource = listeCommandsAnz; }
             }
 
-            if (CommandType == 7)
+            if (CommandType == (byte)PWclass.ANIO)
             {
                 myValue = cGarrorioCom.SendCommand(comandName, "");
 
@@ -315,7 +315,7 @@ namespace WPC40
                 gCode = (int)selProperties[8].GetValue(mode);
 
                 LiCommands myCommand = listeCommandsAnz.FirstOrDefault(Command => Command.Name == comandName);   //at listeCommandsAnz
-                if (myCommand != null && myCommand.VType == 25 && myCommand.Type != 1)
+                if (myCommand != null && myCommand.VType == 25 && myCommand.Type != (int)PWclass.Combobox)
                     SentName = comandName + " F";
                 else SentName = comandName;
 
@@ -328,7 +328,7 @@ namespace WPC40
 
                 ComType = byte.Parse(selProperties[1].GetValue(mode, null).ToString());
 
-                if (ComType == 2) // num mit max min
+                if (ComType == (byte)PWclass.Number) // num mit max min
                 {
                     if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == "." && myCommand.Min > double.Parse(newvalue))
                     {
@@ -392,7 +392,7 @@ namespace WPC40
                                 else
                                     tbValue.Text = (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(".", ",");  //for editing
 
-                                if (myCommand.VType == 25 && myCommand.Type != 1 && tbValue.Text == "0")
+                                if (myCommand.VType == 25 && myCommand.Type != (int)PWclass.Combobox && tbValue.Text == "0")
                                 {
                                     if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                         tbValue.Text = "0";
@@ -400,7 +400,7 @@ namespace WPC40
                                         tbValue.Text = "0";
                                 }
                             }
-                            else if (myCommand.VType == 25 && myCommand.Type != 1)
+                            else if (myCommand.VType == 25 && myCommand.Type != (int)PWclass.Combobox)
                             {
                                 if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                     myCommand.TextPara = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(",", ".") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(",", "."); //for lists
@@ -425,7 +425,7 @@ namespace WPC40
                                 else
                                     tbValue.Text = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(".", ",") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(".",","); //for lists
 
-                                if (myCommand.VType == 25 && myCommand.Type != 1 && tbValue.Text == "0")
+                                if (myCommand.VType == 25 && myCommand.Type != (int)PWclass.Combobox && tbValue.Text == "0")
                                 {
                                     if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                         tbValue.Text = "0.0";
@@ -461,7 +461,7 @@ namespace WPC40
                                 else
                                     tbValue.Text = (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(".", ",");  //for editing
                             }
-                            else if (myCommand.VType == 25 && myCommand.Type != 1)
+                            else if (myCommand.VType == 25 && myCommand.Type != (int)PWclass.Combobox)
                             {
                                 if (Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator == ".")
                                     myCommand.TextPara = (myValue.Contains("E") || myValue.Contains("e") || myValue.Contains(".") || myValue.Contains(",")) ? (float.Parse(myValue, CultureInfo.InvariantCulture).ToString()).Replace(",", ".") : (float.Parse(myValue, CultureInfo.InvariantCulture).ToString("0.0")).Replace(",", "."); //for lists
@@ -505,7 +505,7 @@ namespace WPC40
                     }
                 }
 
-                if (ComType == 1)  // for text 
+                if (ComType == (byte)PWclass.Combobox)  // for text 
                 {
                     StopMainTickTimer();
                                         
@@ -529,7 +529,7 @@ namespace WPC40
                     //--------------------
                 }
 
-                if (ComType == 7)
+                if (ComType == (byte)PWclass.ANIO)
                 {
                     cGarrorioCom.SendCommand(comandName + " " + newvalue, "");
 
@@ -560,7 +560,7 @@ namespace WPC40
                     lbAinvalues.Content = myValue;
                 }
 
-                if (ComType == 6)
+                if (ComType == (byte)PWclass.PolyKennlinie)
                 {
                     foreach (LiPoints p in cGarrorioCom.ListeCommands[indexBackup].Points)
                     {

@@ -22,7 +22,7 @@ namespace WPC40
             this.Icon = BitmapFrame.Create(iconUri);
             _command = command;
 
-            if (_command.Type == 2)
+            if (_command.Type == (int)PWclass.Number)
             {
                 Root.Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinITNroot", "Title2") + " " + _command.Name;
                 cbValue.Visibility = Visibility.Hidden;
@@ -37,7 +37,7 @@ namespace WPC40
                 if (_command.NumPara.ToString() != _command.TextPara.ToString() && tbValue.Text == "0")
                     tbValue.Text = _command.NumPara.ToString();
 
-                if (_command.VType == 25 && (_command.Type != 1))
+                if (_command.VType == 25 && (_command.Type != (int)PWclass.Combobox))
                 {
                     lbLbMax.Visibility = Visibility.Hidden;
                     lbLbMin.Visibility = Visibility.Hidden;
@@ -56,7 +56,7 @@ namespace WPC40
                 tbValue.SelectAll();
                 this.originalValue = tbValue.Text;
             }
-            else if (_command.Type == 1)
+            else if (_command.Type == (int)PWclass.Combobox)
             {
                 Root.Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinITNroot", "Title1") + " " + _command.Name;
                 cbValue.Visibility = Visibility.Visible;
@@ -81,14 +81,14 @@ namespace WPC40
 
         private void BtOK_Click(object sender, RoutedEventArgs e)
         {
-            if (_command.Type == 2)
+            if (_command.Type == (int)PWclass.Number)
             {
                 if (tbValue.Text.Contains(","))
                     tbValue.Text = tbValue.Text.Replace(",", ".");
                 CheckNumValue();
 
             }
-            else if (_command.Type == 1)
+            else if (_command.Type == (int)PWclass.Combobox)
             {
                 _command.TextPara = cbValue.Text;
                 if (cbValue.Text == this.originalValue)
@@ -212,7 +212,7 @@ namespace WPC40
 
         private void TbValue_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            if (_command.VType == 25 && (_command.Type != 1))
+            if (_command.VType == 25 && (_command.Type != (int)PWclass.Combobox))
             {
                 System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"[^0-9.,\-Ee]+");
                 e.Handled = regex.IsMatch(e.Text);
