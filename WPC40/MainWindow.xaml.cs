@@ -591,9 +591,9 @@ namespace WPC40
                 else if ((gCode & 0x3) == 3)
                 {
                     int i = 0;
-                    foreach (LiCommands here in BackupList)
+                    foreach (LiCommands backupEntry in BackupList)
                     {
-                        if (here.UnsavedChange) //changes by users sendCommand
+                        if (backupEntry.UnsavedChange) //changes by users sendCommand
                         {
                             cGarrorioCom.ListeCommands[i].UnsavedChange = true;
                         }
